@@ -88,23 +88,32 @@ namespace SelraNia.Plugins.Distribution {
         if (this.principal == null) {
           this.principal = System.Threading.Thread.CurrentPrincipal;
         }
-        this.queue.Enqueue(e);
+        lock (this.queue) {
+          this.queue.Enqueue(e);
+        }
       }
     }
 
     private void timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e) {
+      System.Security.Principal.WindowsImpersonationContext context = null;
       try {
         if (this.principal != null) {
           // The cast assumes a Windows identity and throws for any other kind of principal. The
           // catch below logs that, and the queued events stay queued.
           System.Security.Principal.WindowsIdentity identity = (System.Security.Principal.WindowsIdentity)this.principal.Identity;
-          identity.Impersonate();
+          context = identity.Impersonate();
         }
-        while (this.queue.Count > 0) {
-          SaveEvent((DistributionEventArgs)this.queue.Dequeue());
+        lock (this.queue) {
+          while (this.queue.Count > 0) {
+            SaveEvent((DistributionEventArgs)this.queue.Dequeue());
+          }
         }
       } catch (System.Exception exp) {
     Log.GetLog().Error("Unexpected exception caught in distribution plugin in-memory queue's thread.", exp);
+      } finally {
+        if (context != null) {
+          context.Undo();
+        }
       }
     }
 
